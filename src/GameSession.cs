@@ -242,10 +242,11 @@ public class GameSession : INotifyPropertyChanged
             // speed. For example, 10 MiB after 0.1 s counts as 20 MiB/s, not 100.
             var Run = Math.Max(.5, (DateTime.UtcNow - Started).TotalSeconds);
             var Speed = Done / Run;   // average bytes per second since the run started
-            // ETA = bytes left / average speed. For example, 300 MiB left at 5 MiB/s gives 1:00.
-            // The "m:ss" format drops the hours, so 61 minutes shows as 1:00.
+            // ETA = bytes left / average speed. For example, 300 MiB left at 5 MiB/s gives 1:00,
+            // and 100 minutes left give 1:40:00.
+            var Left = Speed > 0 ? TimeSpan.FromSeconds((Total - Done) / Speed) : TimeSpan.Zero;
             var Eta = Speed > 0 && Done < Total
-                ? Loc.F("Remaining", TimeSpan.FromSeconds((Total - Done) / Speed).ToString(@"m\:ss")) : "";
+                ? Loc.F("Remaining", Left.TotalHours >= 1 ? (int)Left.TotalHours + Left.ToString(@"\:mm\:ss") : Left.ToString(@"m\:ss")) : "";
             // Shifting by 20 gives whole MiB for the counters, while the speed stays fractional.
             Detail = Loc.F("Progress", Done >> 20, Total >> 20, Speed / 1048576) + Eta;
             Raise(nameof(Progress), nameof(Detail));
@@ -319,14 +320,10 @@ public class GameSession : INotifyPropertyChanged
             return;
         }
         Log.Info($"{Game.Id}: started {Exe}");
-        // Exited is raised only with EnableRaisingEvents set. If the process ends before the
-        // handler is attached, .NET still raises the event once it is attached.
-        Running!.EnableRaisingEvents = true;
-        SetAction(Next.None, "InGame");
-        GameStarted?.Invoke(this);
         // Exited fires on a thread-pool thread, so the state change and the re-check are
-        // marshalled to the UI thread.
-        Running.Exited += (_, _) => Application.Current.Dispatcher.Invoke(async () =>
+        // marshalled to the UI thread. It is raised once, and not replayed to a handler attached
+        // later, so the handler is attached before EnableRaisingEvents lets it fire.
+        Running!.Exited += (_, _) => Application.Current.Dispatcher.Invoke(async () =>
         {
             // Running is read before it is nulled, because ExitCode needs the process object.
             Log.Info($"{Game.Id}: exited ({Running!.ExitCode})");
@@ -336,6 +333,9 @@ public class GameSession : INotifyPropertyChanged
             // meanwhile is picked up.
             await Check();
         });
+        Running.EnableRaisingEvents = true;
+        SetAction(Next.None, "InGame");
+        GameStarted?.Invoke(this);
     }
 
     /// <summary>
