@@ -179,6 +179,9 @@ namespace BelsaFen
         {
             // Login events arriving before Start are ignored; Start then calls this itself.
             if (Slow == null) return;
+            // Account raises "LoggedIn" on every refresh; only a real sign-in or sign-out, where
+            // the timers' state no longer matches, resets anything.
+            if (Slow.IsEnabled == Account.I.LoggedIn) return;
             if (Account.I.LoggedIn)
             {
                 // Resetting these makes the first polls of a session load full history and treat
