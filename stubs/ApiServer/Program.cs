@@ -20,12 +20,17 @@ var Messages = new List<Message>();
 long Reports = 0;
 
 IResult Error(int Code, string Name) => Results.Json(new { error = Name }, statusCode: Code);
-Player? Me(HttpContext C)
+string TokenOf(HttpContext C)
 {
     string Header = C.Request.Headers.Authorization.ToString();
-    return Header.StartsWith("Bearer ") && Tokens.TryGetValue(Header.Substring(7), out var P) ? P : null;
+    return Header.StartsWith("Bearer ") ? Header.Substring(7) : "";
 }
+Player? Me(HttpContext C) => Tokens.TryGetValue(TokenOf(C), out var P) ? P : null;
+bool GoodPassword(string? Password) => (Password ?? "").Length is >= 6 and <= 72;
 bool Online(Player P) => DateTime.UtcNow - P.LastBeat < TimeSpan.FromMinutes(1);
+// A whisper or a party invite reaches only another player who is a friend and online.
+IResult? Unreachable(Player P, Player O, string Self) =>
+    O == P ? Error(400, Self) : !P.Friends.Contains(O.Name) ? Error(403, "not_friends") : !Online(O) ? Error(409, "target_offline") : null;
 bool Blocked(Player A, Player B) => A.Blocked.Contains(B.Name) || B.Blocked.Contains(A.Name);
 object Login(Player P)
 {
@@ -59,7 +64,7 @@ App.MapPost("/register", (Credentials B) =>
     lock (Lock)
     {
         if (!Regex.IsMatch(B.Username ?? "", "^[A-Za-z0-9_]{3,20}$")) return Error(400, "invalid_username");
-        if ((B.Password ?? "").Length is < 6 or > 72) return Error(400, "invalid_password");
+        if (!GoodPassword(B.Password)) return Error(400, "invalid_password");
         if (Users.ContainsKey(B.Username!)) return Error(409, "username_taken");
         Player P = Users[B.Username!] = new Player { Name = B.Username!, Password = B.Password! };
         return Results.Ok(Login(P));
@@ -75,7 +80,7 @@ App.MapPost("/login", (Credentials B) =>
 
 App.MapPost("/logout", (HttpContext C) => Signed(C, P =>
 {
-    Tokens.Remove(C.Request.Headers.Authorization.ToString().Substring(7));
+    Tokens.Remove(TokenOf(C));
     return Results.Ok(new { });
 }));
 
@@ -90,10 +95,10 @@ App.MapPost("/profile/avatar", (HttpContext C, AvatarBody B) => Signed(C, P =>
 App.MapPost("/web/password", (HttpContext C, PasswordBody B) => Signed(C, P =>
 {
     if (P.Password != B.Current) return Error(403, "wrong_password");
-    if ((B.Next ?? "").Length is < 6 or > 72) return Error(400, "invalid_password");
+    if (!GoodPassword(B.Next)) return Error(400, "invalid_password");
     P.Password = B.Next!;
     // Every other session of the account ends; the one that changed it stays.
-    string Mine = C.Request.Headers.Authorization.ToString().Substring(7);
+    string Mine = TokenOf(C);
     foreach (string T in Tokens.Where(T => T.Value == P && T.Key != Mine).Select(T => T.Key).ToList()) Tokens.Remove(T);
     return Results.Ok(new { });
 }));
@@ -150,9 +155,7 @@ App.MapGet("/party", (HttpContext C) => Signed(C, P => Results.Ok(new { inviteFr
 
 App.MapPost("/party/invite", (HttpContext C, NameBody B) => WithOther(C, B, (P, O) =>
 {
-    if (O == P) return Error(400, "cannot_invite_self");
-    if (!P.Friends.Contains(O.Name)) return Error(403, "not_friends");
-    if (!Online(O)) return Error(409, "target_offline");
+    if (Unreachable(P, O, "cannot_invite_self") is IResult Refused) return Refused;
     O.InviteFrom = P.Name;
     return Results.Ok(new { });
 }));
@@ -173,9 +176,7 @@ App.MapGet("/chat/poll", (HttpContext C, long? since) => Signed(C, P =>
 
 App.MapPost("/chat/send", (HttpContext C, ChatBody B) => WithOther(C, new NameBody(B.To), (P, O) =>
 {
-    if (O == P) return Error(400, "cannot_whisper_self");
-    if (!P.Friends.Contains(O.Name)) return Error(403, "not_friends");
-    if (!Online(O)) return Error(409, "target_offline");
+    if (Unreachable(P, O, "cannot_whisper_self") is IResult Refused) return Refused;
     var M = new Message(Messages.Count + 1, B.Channel ?? "whisper", P.Name, O.Name, B.Text ?? "", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
     Messages.Add(M);
     return Results.Ok(new { id = M.Id });
