@@ -63,7 +63,7 @@ App.MapPost("/register", (Credentials B) =>
 {
     lock (Lock)
     {
-        if (!Regex.IsMatch(B.Username ?? "", "^[A-Za-z0-9_]{3,20}$")) return Error(400, "invalid_username");
+        if (!Regex.IsMatch(B.Username ?? "", @"^[A-Za-z0-9_]{3,20}\z")) return Error(400, "invalid_username");
         if (!GoodPassword(B.Password)) return Error(400, "invalid_password");
         if (Users.ContainsKey(B.Username!)) return Error(409, "username_taken");
         Player P = Users[B.Username!] = new Player { Name = B.Username!, Password = B.Password! };
