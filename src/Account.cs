@@ -29,8 +29,8 @@ namespace BelsaFen
     public class Account : INotifyPropertyChanged
     {
         public static readonly Account I = new Account();
-        private const string RankIcons = "http://203.0.113.10/ranks/";
-        internal const string AvatarBase = "http://203.0.113.10/avatars/";
+        private static readonly string RankIcons = News.Site + "ranks/";
+        internal static readonly string AvatarBase = News.Site + "avatars/";
         internal static readonly string Api = Environment.GetEnvironmentVariable("ZALVILIO_API") ?? "http://203.0.113.10:8080";
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         // The session survives a launcher restart.

@@ -58,7 +58,7 @@ namespace BelsaFen
                 Id = "zalvilio", Title1 = "PROTOCOL", Title2 = "RIFT",
                 TaglineKey = "TaglineZalviLio",
                 ServerPath = "", DefaultFolder = "Game",
-                PatchNotesUrl = "http://203.0.113.10/patchnotes.html",
+                PatchNotesUrl = News.Site + "patchnotes.html",
                 Initials = "PR", Accent = Color.FromRgb(63, 214, 232),
                 CarriesLauncher = true
             },

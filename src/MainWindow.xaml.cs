@@ -403,7 +403,7 @@ namespace BelsaFen
 
         void OnWebsite(object Sender, RoutedEventArgs E)
         {
-            Process.Start("http://203.0.113.10/");
+            Process.Start(News.Site);
         }
 
         void OnStatusDot(object Sender, System.Windows.Input.MouseButtonEventArgs E)

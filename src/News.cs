@@ -39,8 +39,8 @@ namespace BelsaFen
     // The newest announcements, shown on the home page next to the calendar.
     public class News : INotifyPropertyChanged
     {
-        public const string Site = "http://203.0.113.10/";
         // Can be overridden through the environment.
+        public static readonly string Site = System.Environment.GetEnvironmentVariable("ZALVILIO_SITE") ?? "http://203.0.113.10/";
         private static readonly string Url = System.Environment.GetEnvironmentVariable("ZALVILIO_NEWS") ?? Site + "news.json";
         private static readonly HttpClient Http = new HttpClient { Timeout = System.TimeSpan.FromSeconds(10) };
         public static readonly News I = new News();

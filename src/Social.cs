@@ -254,7 +254,7 @@ namespace BelsaFen
                     Username = F.Username,
                     Status = F.Status ?? (F.Online ? "online" : "offline"),
                     Unread = UnreadOf.TryGetValue(F.Username, out int U) ? U : 0,
-                    AvatarUrl = string.IsNullOrEmpty(F.Avatar) ? null : "http://203.0.113.10/avatars/" + F.Avatar + ".png",
+                    AvatarUrl = string.IsNullOrEmpty(F.Avatar) ? null : Account.AvatarBase + F.Avatar + ".png",
                 })
                 .OrderBy(F => F.Status == "offline").ThenBy(F => F.Username, StringComparer.OrdinalIgnoreCase).ToList();
             Incoming = (R.Incoming ?? new List<NameRow>()).Select(N => N.Username).ToList();

@@ -76,7 +76,7 @@ namespace BelsaFen
             (string Key, bool Up, long Ms)[] Done = await Task.WhenAll(new (string, string)[]
             {
                 ("SvcAccounts", Account.Api + "/health"), ("SvcUpdates", Updater.Root + "manifest.json"),
-                ("SvcSite", "http://203.0.113.10/")
+                ("SvcSite", News.Site)
             }.Select(async C => { (bool Up, long Ms) = await Probe(C.Item2); return (C.Item1, Up, Ms); }));
             // Results are kept raw, without localized text, so Fill can rebuild the rows in
             // another language without probing again.

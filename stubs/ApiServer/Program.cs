@@ -1,7 +1,8 @@
 // A stand-in for the game's account server, not that server: a plain in-memory version of the
 // endpoints the launcher calls (Account.cs, Social.cs, Support.cs), so the launcher has something
 // to talk to. Everything is lost when it stops. It also serves a folder of files at "/"
-// (the --publish output under launcher/, and news.json).
+// (the --publish output under launcher/, news.json, avatars/ and patchnotes.html) and a plain
+// page at "/".
 //   dotnet run --project stubs/ApiServer -- --urls http://127.0.0.1:8080 [--files <folder>]
 // dotnet run starts it in stubs/ApiServer, so the folder defaults to stubs/ApiServer/files.
 using System.Security.Cryptography;
@@ -58,6 +59,7 @@ IResult WithOther(HttpContext C, NameBody B, Func<Player, Player, IResult> Handl
     Signed(C, P => Users.TryGetValue(B.Username ?? "", out var O) ? Handler(P, O) : Error(404, "user_not_found"));
 
 App.MapGet("/health", () => Results.Ok(new { status = "ok" }));
+App.MapGet("/", () => Results.Content("<!DOCTYPE html><title>ZalviLio</title><p>Stand-in web site.</p>", "text/html"));
 
 App.MapPost("/register", (Credentials B) =>
 {
