@@ -31,7 +31,7 @@ namespace BelsaFen
         public static readonly Account I = new Account();
         private static readonly string RankIcons = News.Site + "ranks/";
         internal static readonly string AvatarBase = News.Site + "avatars/";
-        internal static readonly string Api = Environment.GetEnvironmentVariable("ZALVILIO_API") ?? "http://203.0.113.10:8080";
+        internal static readonly string Api = Environment.GetEnvironmentVariable("ZALVILIO_API") ?? "https://203.0.113.10:8080";
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         // The session survives a launcher restart.
         private static readonly string SessionFile = Path.Combine(App.Home, "session.dat");
@@ -125,6 +125,7 @@ namespace BelsaFen
         {
             Token = null; Username = null; Last = null;
             Level = 0; LevelProgress = 0; LevelText = ""; Coins = ""; Ranks = new List<RankRow>();
+            Avatar = null; Avatars = new List<AvatarChoice>();
             try { File.Delete(SessionFile); } catch { }
             RaiseAll();
         }

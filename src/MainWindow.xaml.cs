@@ -255,7 +255,8 @@ namespace BelsaFen
         {
             // The username is trimmed but the password is used exactly as typed. The handler
             // returns silently when either is empty.
-            if (UserBox.Text.Trim().Length == 0 || PassBox.Password.Length == 0) return;
+            // Enter while a request is pending is ignored, as the disabled button is.
+            if (!SignInButton.IsEnabled || UserBox.Text.Trim().Length == 0 || PassBox.Password.Length == 0) return;
             SignInButton.IsEnabled = false;
             string Error = await Account.I.SignIn(UserBox.Text.Trim(), PassBox.Password, Registering);
             SignInButton.IsEnabled = true;

@@ -292,9 +292,12 @@ namespace BelsaFen
                 if (Status != 200) return;
                 ChatReply Parsed = Account.Parse<ChatReply>(Reply);
                 bool First = LastChatId == 0;
+                // Another poll may have answered while this one awaited; what it added, up to its
+                // cursor, is skipped here.
+                long Seen = LastChatId;
                 // Max keeps the cursor from moving back if a reply reports a lower id.
                 LastChatId = Math.Max(LastChatId, Parsed.LastId);
-                foreach (ChatMessage M in (Parsed.Messages ?? new List<ChatMessage>()).Where(M => M.Channel == "whisper"))
+                foreach (ChatMessage M in (Parsed.Messages ?? new List<ChatMessage>()).Where(M => M.Channel == "whisper" && M.Id > Seen))
                 {
                     bool Mine = string.Equals(M.From, Account.I.Username, StringComparison.OrdinalIgnoreCase);
                     string Other = Mine ? M.To : M.From;

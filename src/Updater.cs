@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -371,8 +372,10 @@ internal class Updater
         try { File.Delete(Exe + ".old"); } catch { }
         File.Move(Exe, Exe + ".old");
         File.Move(Tmp, Exe);
-        // The restarted process gets the same arguments with exactly one --updated appended.
-        Process.Start(Exe, string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Where(A => A != "--updated").Concat(new[] { "--updated" })));
+        // The restarted process gets the same arguments with exactly one --updated appended. Each
+        // is quoted, with the backslashes before a quote or the end doubled and quotes escaped.
+        Process.Start(Exe, string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Where(A => A != "--updated").Concat(new[] { "--updated" })
+            .Select(A => "\"" + Regex.Replace(Regex.Replace(A, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"")));
         return true;
     }
 
