@@ -37,8 +37,8 @@ namespace BelsaFen
         public MainWindow(bool StartHidden)
         {
             InitializeComponent();
-            LauncherVersionText.Text = "launcher 1.1.2";
-            AboutVersion.Text = Loc.F("LauncherVersion", "1.1.2");
+            LauncherVersionText.Text = "launcher " + App.Version;
+            AboutVersion.Text = Loc.F("LauncherVersion", App.Version);
             Library.ItemsSource = Sessions;
             GameSettings.ItemsSource = Sessions;
             foreach (GameSession S in Sessions)
@@ -69,7 +69,7 @@ namespace BelsaFen
             Loaded += (_, __) => DrawFloor();
             Loc.I.PropertyChanged += (_, __) =>
             {
-                AboutVersion.Text = Loc.F("LauncherVersion", "1.1.2");
+                AboutVersion.Text = Loc.F("LauncherVersion", App.Version);
                 BuildTrayMenu();
             };
             Library.Loaded += (_, __) =>

@@ -158,7 +158,7 @@ namespace BelsaFen
             BuildDir = Path.GetFullPath(BuildDir).TrimEnd('\\', '/');
             string[] Exes = Directory.GetFiles(BuildDir, "*.exe");
             if (Exes.Length != 1) throw new Exception("Expected one game exe at the build root, found: " + string.Join(", ", Exes.Select(Path.GetFileName)) + " (stale exe from an older build?)");
-            var M = new Manifest { Version = Version, Exe = Path.GetFileName(Exes[0]), LauncherVersion = "1.1.2" };
+            var M = new Manifest { Version = Version, Exe = Path.GetFileName(Exes[0]), LauncherVersion = App.Version };
             // A second copy of the game binaries below the root means the packager dragged them in.
             var Stray = Directory.GetFiles(BuildDir, "*.exe", SearchOption.AllDirectories).Where(F => F.Contains("\\Binaries\\Win64\\") && !Path.GetFileName(F).StartsWith(Path.GetFileNameWithoutExtension(M.Exe), StringComparison.OrdinalIgnoreCase) && !F.Contains("\\Engine\\")).ToList();
             if (Stray.Count > 0) throw new Exception("Stale game exe in the build: " + string.Join(", ", Stray));

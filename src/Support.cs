@@ -163,7 +163,7 @@ namespace BelsaFen
             // The return value is ignored, so on failure the RAM line shows 0 GB.
             MEMORYSTATUSEX Memory = new MEMORYSTATUSEX(); GlobalMemoryStatusEx(Memory);
             Text.AppendLine(string.Format("Launcher {0} · {1:yyyy-MM-dd HH:mm} · {2}",
-                "1.1.2", DateTime.Now, Settings.Current.Language));
+                App.Version, DateTime.Now, Settings.Current.Language));
             Text.AppendLine(string.Format("OS: {0} {1} ({2}, {3} bit)",
                 Reg(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName"),
                 Reg(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "DisplayVersion"),

@@ -354,8 +354,8 @@ internal class Updater
     /// <summary>Upgrades the launcher itself: rename the executable aside, move the new one into place, re-exec. Windows allows renaming a running EXE, which is why this does not need a helper process.</summary>
     public static async Task<bool> SelfUpdate(Manifest M, string BaseUrl)
     {
-        // Only a manifest offering a parseable launcher version above 1.1.2 triggers a swap.
-        if (M.Launcher == null || !Version.TryParse(M.LauncherVersion, out Version New) || New <= Version.Parse("1.1.2")) return false;
+        // Only a manifest offering a parseable launcher version above this one triggers a swap.
+        if (M.Launcher == null || !Version.TryParse(M.LauncherVersion, out Version New) || New <= Version.Parse(App.Version)) return false;
         string Exe = Process.GetCurrentProcess().MainModule.FileName;
         string Tmp = Exe + ".new";
         using (FileStream Out = File.Create(Tmp))
