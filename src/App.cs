@@ -49,23 +49,23 @@ namespace BelsaFen
                 return RunCommand(Args);
 
             Settings.Current.Apply();
-            string exe = Process.GetCurrentProcess().MainModule.FileName;
+            string Exe = Process.GetCurrentProcess().MainModule.FileName;
             // A self-update leaves the previous executable beside the new one as ".old". It cannot
             // be deleted while that process still holds it, so failure is ignored and the delete
             // is retried on the next start.
-            try { File.Delete(exe + ".old"); } catch { }
+            try { File.Delete(Exe + ".old"); } catch { }
             // When the launcher copies itself into Home and starts the copy, this process exits.
             // "--here" skips the copy so the launcher runs from wherever it is.
-            if (!Args.Contains("--here") && InstallSelf(exe))
+            if (!Args.Contains("--here") && InstallSelf(Exe))
                 return 0;
 
             Single = new Mutex(false, MutexName);
-            bool first;
+            bool First;
             // After an update the old instance may still hold the mutex while it exits, so the new
             // one waits up to 15 seconds. A normal launch does not wait at all.
-            try { first = Single.WaitOne(Args.Contains("--updated") ? TimeSpan.FromSeconds(15) : TimeSpan.Zero); }
-            catch (AbandonedMutexException) { first = true; }
-            if (!first)
+            try { First = Single.WaitOne(Args.Contains("--updated") ? TimeSpan.FromSeconds(15) : TimeSpan.Zero); }
+            catch (AbandonedMutexException) { First = true; }
+            if (!First)
             {
                 // Another instance is already running: ask it to show its window and leave.
                 try { EventWaitHandle.OpenExisting(ShowEventName).Set(); } catch { }

@@ -80,9 +80,9 @@ public class GameSession : INotifyPropertyChanged
         {
             // This reads the local manifest on every get, and SetAction raises it on each state
             // change.
-            var m = Installed ? MakeUpdater().Installed() : null;
-            return m is null ? Loc.T("NotInstalled")
-                : Loc.F("InstalledInfo", m.Version, m.Files.Sum(F => F.Size) / 1e9);
+            var M = Installed ? MakeUpdater().Installed() : null;
+            return M is null ? Loc.T("NotInstalled")
+                : Loc.F("InstalledInfo", M.Version, M.Files.Sum(F => F.Size) / 1e9);
         }
     }
     public bool CanUninstall => Idle && Installed;

@@ -264,11 +264,11 @@ namespace BelsaFen
                 // or a missing entry then shows up as raw text in the interface and does not break
                 // the screen. A null key is not covered: Dictionary.TryGetValue throws
                 // ArgumentNullException on null.
-                if (!Texts.TryGetValue(Key, out var t)) return Key;
+                if (!Texts.TryGetValue(Key, out var Pair)) return Key;
                 // Only the exact string "fr" selects French. Values such as "FR", "fr-FR" or an
                 // empty setting all give English, so English is the fallback for any other value.
                 // The comparison is ordinal and case-sensitive.
-                return Settings.Current.Language == "fr" ? t.Fr : t.En;
+                return Settings.Current.Language == "fr" ? Pair.Fr : Pair.En;
             }
         }
 

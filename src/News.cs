@@ -77,9 +77,9 @@ namespace BelsaFen
 
         private static Brush Solid(byte R, byte G, byte B)
         {
-            var B2 = new SolidColorBrush(Color.FromRgb(R, G, B));
-            B2.Freeze();
-            return B2;
+            var Paint = new SolidColorBrush(Color.FromRgb(R, G, B));
+            Paint.Freeze();
+            return Paint;
         }
 
         private void Build()

@@ -196,8 +196,8 @@ namespace BelsaFen
                 foreach (ArraySegment<byte> Seg in Chunker.Split(S))
                 {
                     var C = new Chunk { Hash = Hash.Of(Seg.Array, 0, Seg.Count), Size = Seg.Count };
-                    string Rel2 = "chunks/" + C.Hash.Substring(0, 2) + "/" + C.Hash;
-                    string Out = Path.Combine(OutDir, Rel2);
+                    string ChunkRel = "chunks/" + C.Hash.Substring(0, 2) + "/" + C.Hash;
+                    string Out = Path.Combine(OutDir, ChunkRel);
                     byte[] Deflated = Deflate(Seg);
                     if (Deflated.Length < Seg.Count * 0.95) C.Packed = Deflated.Length;  //keep only when it actually pays
                     if (!File.Exists(Out))
@@ -205,7 +205,7 @@ namespace BelsaFen
                         Directory.CreateDirectory(Path.GetDirectoryName(Out));
                         if (C.Packed > 0) File.WriteAllBytes(Out, Deflated);
                         else using (var O = File.Create(Out)) O.Write(Seg.Array, 0, Seg.Count);
-                        Added.Add(Rel2);
+                        Added.Add(ChunkRel);
                     }
                     Entry.Chunks.Add(C);
                 }

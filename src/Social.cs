@@ -233,10 +233,10 @@ namespace BelsaFen
                 // choice.
                 MyStatus = Playing() ? "ingame" : (ManualAway || IdleMinutes() >= 10) ? "away" : "online";
                 await Account.I.Call(HttpMethod.Post, "/presence/heartbeat", "{\"status\":\"" + MyStatus + "\"}");
-                var (S1, Reply) = await Account.I.Call(HttpMethod.Get, "/friends", null);
-                if (S1 == 200) ApplyFriends(Account.Parse<FriendsReply>(Reply));
-                var (S2, P) = await Account.I.Call(HttpMethod.Get, "/party", null);
-                if (S2 == 200) ApplyInvite(Account.Parse<PartyReply>(P).InviteFrom);
+                var (FriendsStatus, FriendsJson) = await Account.I.Call(HttpMethod.Get, "/friends", null);
+                if (FriendsStatus == 200) ApplyFriends(Account.Parse<FriendsReply>(FriendsJson));
+                var (PartyStatus, PartyJson) = await Account.I.Call(HttpMethod.Get, "/party", null);
+                if (PartyStatus == 200) ApplyInvite(Account.Parse<PartyReply>(PartyJson).InviteFrom);
                 // Loads chat history right after login instead of waiting for the fast timer.
                 if (LastChatId == 0) await PollChat();
             }
